@@ -161,8 +161,12 @@ public static class StSetup {
 
     // ------------------------------------------------------------ shortcuts (late COM binding - no reference assemblies)
     private static void Shortcut(string lnk, string target, string args, string workDir, string icon) {
-        // Late binding through the ProgID, so no interop assembly is needed.
-        Type t = Type.GetTypeFromProgID("WScript.Shell");
+        // Late binding through the ProgID, so no interop assembly is needed. Where the runtime has
+        // no COM (Mono), the class WScript.Shell of an assembly WScript stands in; on Windows
+        // nothing changes.
+        Type t;
+        try { t = Type.GetTypeFromProgID("WScript.Shell"); }
+        catch (NotImplementedException) { t = Type.GetType("WScript.Shell, WScript"); }
         if (t == null) throw new Exception("WScript.Shell is not available.");
         object shell = Activator.CreateInstance(t), sc = null;
         try {

@@ -31,8 +31,8 @@ public static class StSetup {
     public static string Dir      { get { return Path.Combine(LocalBase, AppName); } }
     public static string ProgramsDir { get { return TestRoot == null ? Environment.GetFolderPath(Environment.SpecialFolder.Programs) : Path.Combine(TestRoot, "Programs"); } }
     public static string DesktopDir  { get { return TestRoot == null ? Environment.GetFolderPath(Environment.SpecialFolder.Desktop) : Path.Combine(TestRoot, "Desktop"); } }
-    public static string StartLnk { get { return Path.Combine(ProgramsDir, "Smart Ticker.lnk"); } }
-    public static string DeskLnk  { get { return Path.Combine(DesktopDir, "Smart Ticker.lnk"); } }
+    public static string StartLnk { get { return Path.Combine(ProgramsDir, AppName + ".lnk"); } }
+    public static string DeskLnk  { get { return Path.Combine(DesktopDir, AppName + ".lnk"); } }
     /// <summary>
     /// Test installs use a separate Apps entry (suffix "_Test"), so they never overwrite or remove
     /// the real one.
@@ -42,7 +42,7 @@ public static class StSetup {
     public static string EdgeArgs {
         // The profile lives inside the install folder, so uninstall removes the saved sign-in with
         // it. Shortcuts and OpenApp both use this string, so they share that one profile.
-        get { return "--app=\"" + Url + "\" --user-data-dir=\"" + Path.Combine(Dir, "profile") + "\" --no-first-run --window-size=1440,900"; }
+        get { return "--app=\"" + Url + "\" --user-data-dir=\"" + Path.Combine(Dir, "profile") + "\" --no-first-run --window-size=" + WindowSize; }
     }
     // The file of this very process.
     private static string Self {
@@ -316,7 +316,7 @@ public static class StSetup {
             RegSet(k, "InstallLocation", dir,       RegistryValueKind.String);
             RegSet(k, "UninstallString",      uninstallString,               RegistryValueKind.String);
             // Main reads "/S" as silent, so this uninstalls with no dialogs.
-            RegSet(k, "QuietUninstallString", uninstallString + " /" + "S",  RegistryValueKind.String);
+            RegSet(k, "QuietUninstallString", uninstallString + " /S",       RegistryValueKind.String);
             RegSet(k, "NoModify",    1, RegistryValueKind.DWord);
             RegSet(k, "NoRepair",    1, RegistryValueKind.DWord);
             // Size is in KB with a minimum of 1. For example, 300000 bytes gives 292. Only

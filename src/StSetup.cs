@@ -81,8 +81,8 @@ public static class StSetup {
         if (!string.IsNullOrEmpty(LogPath)) {
             try {
                 LogPath = Path.GetFullPath(Environment.ExpandEnvironmentVariables(LogPath));
-                string lg = Path.GetDirectoryName(LogPath);
-                if (!string.IsNullOrEmpty(lg)) Directory.CreateDirectory(lg);
+                string logDir = Path.GetDirectoryName(LogPath);
+                if (!string.IsNullOrEmpty(logDir)) Directory.CreateDirectory(logDir);
             } catch { LogPath = null; }
         }
         Log("==== " + AppName + " " + Version + " Setup" + (uninstall ? " (uninstall)" : "") + (silent ? " (silent)" : "") + (TestRoot == null ? "" : " (test root " + TestRoot + ")"));
@@ -271,17 +271,17 @@ public static class StSetup {
         string ico = Path.Combine(dir, "icon.ico");
         // Written before the shortcuts and the Apps entry, which both point at this icon file.
         WriteRetry(ico, Res("icon.ico"));
-        string un  = Path.Combine(dir, UninstallerName);
+        string uninstaller = Path.Combine(dir, UninstallerName);
         // The installed uninstaller is a byte copy of this setup.
         string self = Self;
         if (string.IsNullOrEmpty(self) || !File.Exists(self))
             throw new Exception("The setup cannot find its own file (" + self + ").");
         // When this setup already runs from the installed copy, it cannot copy onto itself, so the
         // file is kept as is.
-        if (SamePath(self, un)) {
-            Log("  " + un + ": this setup itself (kept)");
+        if (SamePath(self, uninstaller)) {
+            Log("  " + uninstaller + ": this setup itself (kept)");
         } else {
-            CopyRetry(self, un);
+            CopyRetry(self, uninstaller);
         }
         WriteRetry(Path.Combine(dir, "install.ps1"), Res("install.ps1"));
 
@@ -307,7 +307,7 @@ public static class StSetup {
         // In test mode the test root goes with the command, so uninstall acts on the same test
         // folders and test key. The whole switch is quoted so paths with spaces survive, and Main
         // trims the quotes.
-        string uninstallString = "\"" + un + "\" /UNINSTALL" + (TestRoot == null ? "" : " \"/TESTROOT=" + TestRoot + "\"");
+        string uninstallString = "\"" + uninstaller + "\" /UNINSTALL" + (TestRoot == null ? "" : " \"/TESTROOT=" + TestRoot + "\"");
         using (RegistryKey k = Registry.CurrentUser.CreateSubKey(RegKey)) {
             RegSet(k, "DisplayName",     AppName + (TestRoot == null ? "" : " (test)"), RegistryValueKind.String);
             RegSet(k, "DisplayVersion",  Version,   RegistryValueKind.String);
@@ -388,13 +388,13 @@ public static class StSetup {
                     try { File.Delete(f); } catch (Exception e) { Log("  could not remove " + f + " (" + e.Message + ")"); }
                 }
                 string d = Norm(dir);
-                string cmd = Environment.GetEnvironmentVariable("SystemRoot") ?? @"C:\Windows";
+                string systemRoot = Environment.GetEnvironmentVariable("SystemRoot") ?? @"C:\Windows";
                 // ping -n 3 waits about 2 s, so this process has ended and its exe is unlocked
                 // before rmdir runs. If the folder is still there, there is one more try after
                 // about 4 s. /d skips cmd AutoRun commands.
-                string psi = "/d /c ping -n 3 127.0.0.1 >nul & rmdir /s /q \"" + d + "\" 2>nul & if exist \"" + d + "\" (ping -n 5 127.0.0.1 >nul & rmdir /s /q \"" + d + "\" 2>nul)";
+                string cmdArgs = "/d /c ping -n 3 127.0.0.1 >nul & rmdir /s /q \"" + d + "\" 2>nul & if exist \"" + d + "\" (ping -n 5 127.0.0.1 >nul & rmdir /s /q \"" + d + "\" 2>nul)";
                 try {
-                    Process.Start(new ProcessStartInfo(Path.Combine(cmd, @"System32\cmd.exe"), psi)
+                    Process.Start(new ProcessStartInfo(Path.Combine(systemRoot, @"System32\cmd.exe"), cmdArgs)
                         { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden, WorkingDirectory = Path.GetTempPath() });
                     Log("  " + dir + " is removed a few seconds after this uninstaller ends");
                 } catch (Exception e) { Log("  could not start the folder clean-up (" + e.Message + ")"); }

@@ -38,12 +38,14 @@ public class SetupTests : IDisposable {
         return f.Controls.OfType<T>().Single(c => c.Text == text);
     }
 
-    // Clicks the wizard's Install or Update button and returns the shown form.
-    private static SetupForm RunWizard(string heading, string button) {
+    // Clicks the wizard's Install or Update button and returns the shown form. The opened stand-in
+    // Edge writes into the profile on its own, so only a test that waits for it opens the app.
+    private static SetupForm RunWizard(string heading, string button, bool open) {
         SetupForm f = new SetupForm();
         f.Show();
         Find<Label>(f, heading);
         Find<CheckBox>(f, "Shortcut on the Desktop").Checked = false;
+        Find<CheckBox>(f, "Open when setup finishes").Checked = open;
         Find<Button>(f, button).PerformClick();
         return f;
     }
@@ -97,14 +99,14 @@ public class SetupTests : IDisposable {
     public void WizardInstallsAndOpensTheApp() {
         StSetup.TestRoot = root;
         StSetup.LogPath = LogFile;
-        using (SetupForm f = RunWizard("Install Smart Ticker", "Install")) {
+        using (SetupForm f = RunWizard("Install Smart Ticker", "Install", true)) {
             Assert.True(f.Installed);
             Assert.True(File.Exists(StSetup.StartLnk));
             Assert.False(File.Exists(StSetup.DeskLnk));
             Find<Button>(f, "Close");
             // The stand-in Edge runs on its own and makes the profile when it starts.
             string opened = Path.Combine(Profile, "opened.txt");
-            for (int i = 0; i < 100 && !File.Exists(opened); i++) Thread.Sleep(100);
+            for (int i = 0; i < 100 && !(File.Exists(opened) && new FileInfo(opened).Length > 0); i++) Thread.Sleep(100);
             Assert.Equal(StSetup.Url, File.ReadAllText(opened).Trim());
         }
     }
@@ -115,7 +117,7 @@ public class SetupTests : IDisposable {
         Assert.True(File.Exists(StSetup.DeskLnk));
         string signIn = Path.Combine(Directory.CreateDirectory(Profile).FullName, "Cookies");
         File.WriteAllText(signIn, "signed in");
-        using (SetupForm f = RunWizard("Update Smart Ticker", "Update")) {
+        using (SetupForm f = RunWizard("Update Smart Ticker", "Update", false)) {
             Assert.True(f.Installed);
             Assert.False(File.Exists(StSetup.DeskLnk));
             Assert.Equal("signed in", File.ReadAllText(signIn));

@@ -58,13 +58,13 @@ public static class StSetup {
     public static int Main(string[] args) {
         bool silent = false, uninstall = false;
         foreach (string a in args) {
-            // t keeps the original case for path values, and l is used only to match switches.
+            // arg keeps the original case for path values, and lower is used only to match switches.
             // Substring 5 and 10 are the lengths of "/log=" and "/testroot=".
-            string t = a.Trim(), l = t.ToLowerInvariant();
-            if (l == "/s" || l == "-s" || l == "/silent" || l == "/quiet")      silent = true;
-            else if (l == "/uninstall" || l == "-uninstall")                     uninstall = true;
-            else if (l.StartsWith("/log="))                                      LogPath = t.Substring(5).Trim('"');
-            else if (l.StartsWith("/testroot="))                                 TestRoot = t.Substring(10).Trim('"');
+            string arg = a.Trim(), lower = arg.ToLowerInvariant();
+            if (lower == "/s" || lower == "-s" || lower == "/silent" || lower == "/quiet")      silent = true;
+            else if (lower == "/uninstall" || lower == "-uninstall")                            uninstall = true;
+            else if (lower.StartsWith("/log="))                                                 LogPath = arg.Substring(5).Trim('"');
+            else if (lower.StartsWith("/testroot="))                                            TestRoot = arg.Substring(10).Trim('"');
         }
         // An empty /TESTROOT= means the real user folders.
         if (string.IsNullOrEmpty(TestRoot)) TestRoot = null;
